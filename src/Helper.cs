@@ -215,10 +215,9 @@ namespace MediSecureProxy
                 responseMessage.Header.MessageType = messageTypeID;
                 ResponseResultMessage resultMessage = new ResponseResultMessage();
                 // requestProcessor is still null if the failure happened before it was created
-                // (reading settings or building the request), so this check needs it to exist. An
-                // error code in the raw response XML marks a request the server rejected rather
-                // than a failed connection.
-                if (!string.IsNullOrEmpty(requestProcessor.ResponseXML) && requestProcessor.ResponseXML.Contains("<CODE>ERROR</CODE>"))
+                // (reading settings or building the request). An error code in the raw response
+                // XML marks a request the server rejected rather than a failed connection.
+                if (requestProcessor != null && !string.IsNullOrEmpty(requestProcessor.ResponseXML) && requestProcessor.ResponseXML.Contains("<CODE>ERROR</CODE>"))
                 {
                     // The outer and inner exception messages are joined with no separator between
                     // them.
@@ -234,6 +233,43 @@ namespace MediSecureProxy
             return responseMessage;
         }
 
+
+        /// <summary>
+        /// Builds one MediSecure prescription of the given items for the open patient. Returns null
+        /// when there are no items or no open patient, or when the patient's address or the
+        /// practice's business address is incomplete.
+        /// </summary>
+        public MediSecureSDK.Prescription GetPrescription(IList<ClinNet.DAL.Prescription> prescriptions, bool substitution)
+        {
+            Patient patient = GlobalInfo.CurrentPatient;
+            if (prescriptions == null || prescriptions.Count == 0 || patient == null
+                || !ValidationAddress(patient.ResidentAddress) || !ValidateOrganisation(GlobalInfo.CurrentProvider))
+            {
+                return null;
+            }
+
+            MediSecureSDK.Prescription prescription = new MediSecureSDK.Prescription();
+            prescription.Barcode = GetBarCode(prescriptions[0].SCRIPT_NO);
+            prescription.Substitution = substitution;
+            prescription.Prescriber = GetPrescriber();
+            prescription.PrescriberOrganisation = GetPrescriberOrganisation();
+            prescription.SubjectOfCare = GetSubjectOfCare(patient);
+
+            double height, weight;
+            DateTime dateObservation;
+            GetMeasure(patient.ContactGUID, out height, out weight, out dateObservation);
+            prescription.SubjectOfCare.Height = height;
+            prescription.SubjectOfCare.Weight = weight;
+
+            foreach (ClinNet.DAL.Prescription item in prescriptions)
+            {
+                string unit;
+                long quantity;
+                SplitNumChars(item.QUANTITY, out unit, out quantity);
+                prescription.Items.Add(new PrescriptionItem { Drug = item.DRUG_NAME, Quantity = quantity, QuantityUnit = unit.Trim(), Repeats = item.REPEATS, Directions = item.DIRECTIONS });
+            }
+            return prescription;
+        }
 
         public Prescriber GetPrescriber()
         {

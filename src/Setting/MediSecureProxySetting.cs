@@ -115,9 +115,7 @@ namespace MediSecureProxy.Setting
         {
             XmlSerializer x = new XmlSerializer(typeof(MediSecureProxySetting));
             StringWriter sw = new System.IO.StringWriter();
-            // Serializes the shared instance rather than this object, so only changes made through
-            // Instance are written to the registry.
-            x.Serialize(sw, _instance);
+            x.Serialize(sw, this);
             // The whole settings object is stored as one XML string under the value name that
             // LoadFromRegistry reads back.
             GetRegistryKey().SetValue("MediSecure", sw.ToString());
@@ -125,9 +123,6 @@ namespace MediSecureProxy.Setting
 
         internal X509Certificate2 GetSigningCert()
         {
-            X509Certificate2 signingCertificate = new X509Certificate2();
-            NehtaSignedXml signer = new NehtaSignedXml(new System.Xml.XmlDocument());
-            signer.SigningKey = signingCertificate.PrivateKey;
             // No stored serial means no signing certificate, and null tells Signature to return an
             // empty string.
             if (!string.IsNullOrEmpty(this.SignedCertSerial))
@@ -183,7 +178,8 @@ namespace MediSecureProxy.Setting
         {
             //Step 1 Bundling Element
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-            System.Xml.XmlElement rootElement = doc.DocumentElement;
+            System.Xml.XmlElement rootElement = doc.CreateElement("Bundle");
+            doc.AppendChild(rootElement);
 
             //Step 2 Signed
             List<string> references = new List<string>();
@@ -198,13 +194,23 @@ namespace MediSecureProxy.Setting
             string timestampRef = "timestamp-" + Guid.NewGuid();
             references.Add(timestampRef);
 
+            // One element of the bundle per reference, named by its prefix and carrying its Id; the
+            // timestamp holds the time of signing.
+            foreach (string reference in references)
+            {
+                System.Xml.XmlElement part = doc.CreateElement(reference.Substring(0, reference.IndexOf('-')));
+                part.SetAttribute("Id", reference);
+                rootElement.AppendChild(part);
+            }
+            rootElement.LastChild.InnerText = DateTime.UtcNow.ToString("o");
+
             if (references.Count > 0)
             {
                 System.Security.Cryptography.X509Certificates.X509Certificate2 signingCertificate = this.GetSigningCert();
                 if(signingCertificate == null)
                     return string.Empty;
 
-                this.Sign(rootElement, signingCertificate, references);
+                rootElement.AppendChild(doc.ImportNode(this.Sign(rootElement, signingCertificate, references), true));
                 
             }
             
