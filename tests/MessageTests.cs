@@ -24,36 +24,35 @@ namespace MediSecureProxy.Tests
             };
         }
 
+        static string SendTest(string hpio)
+        {
+            MessageTest test = new MessageTest();
+            test.SendMessage(hpio, "8003610000000001", "ajones", "C123");
+            return test.ResultCode + ": " + test.MessageInfos[0].Message;
+        }
+
         [Fact]
         public void MessageTestReachesTheExchange()
         {
-            MessageTest test = new MessageTest();
-            test.SendMessage("8003620000000001", "8003610000000001", "ajones", "C123");
-            Assert.Equal("Success", test.ResultCode);
+            Assert.Equal("Success: Connection test from site SITE-1", SendTest("8003620000000001"));
+            Assert.StartsWith("RejectedMessage: Request data exception", SendTest(""));
 
-            test = new MessageTest();
-            test.SendMessage("", "8003610000000001", "ajones", "C123");
-            Assert.Equal("RejectedMessage", test.ResultCode);
-            Assert.StartsWith("Request data exception", test.MessageInfos[0].Message);
+            string connection = SqlConnectionObject.ConnectionString;
+            SqlConnectionObject.ConnectionString = "Host=localhost;Database=none";
+            string unreadableSettings = SendTest("8003620000000001");
+            SqlConnectionObject.ConnectionString = connection;
+            Assert.StartsWith("RejectedMessage: Connection exception", unreadableSettings);
 
-            // Settings that can't be read, then a server that does not answer.
-            foreach (Action<RecallGlobalSetting> breakIt in new Action<RecallGlobalSetting>[] { s => SqlConnectionObject.ConnectionString = "Host=localhost;Database=none",
-                                                                                                    s => { s.MediPortName = "1"; s.Save(); } })
-            {
-                string connection = SqlConnectionObject.ConnectionString;
-                breakIt(RecallGlobalSetting.Instance);
-                test = new MessageTest();
-                test.SendMessage("8003620000000001", "8003610000000001", "ajones", "C123");
-                SqlConnectionObject.ConnectionString = connection;
-                Assert.Equal("RejectedMessage", test.ResultCode);
-                Assert.StartsWith("Connection exception", test.MessageInfos[0].Message);
-            }
+            RecallGlobalSetting recall = RecallGlobalSetting.Instance;
+            recall.MediPortName = "1";
+            recall.Save();
+            Assert.StartsWith("RejectedMessage: Connection exception", SendTest("8003620000000001"));
         }
 
         [Fact]
         public void PrescriptionIsSentRetrievedAndCancelled()
         {
-            SqlConnectionObject.Query(EFClinical(), "INSERT INTO measure VALUES (@p0, NULL, 'HEIGHT', '170', '2020-01-01'), (@p0, NULL, 'HEIGHT', '172.5', '2024-01-01'), "
+            SqlConnectionObject.Query(ClinNet.DAL.EFClincalConnectionHelper.Instance.ProviderConnectionString, "INSERT INTO measure VALUES (@p0, NULL, 'HEIGHT', '170', '2020-01-01'), (@p0, NULL, 'HEIGHT', '172.5', '2024-01-01'), "
                                       + "(@p0, @p1, 'WEIGHT', '95', '2024-06-01'), (@p0, NULL, 'WEIGHT ', '80', '2024-01-01'), (@p1, NULL, 'WEIGHT', '60', '2024-06-01')", PatientId, Guid.NewGuid());
             SqlConnectionObject.Query(ClinNet.Content.DAL.EFContentConnectionHelper.Instance.ProviderConnectionString, "INSERT INTO postcode VALUES ('2000', 'SYDNEY', 'NSW')");
             string script = Script();
@@ -82,11 +81,6 @@ namespace MediSecureProxy.Tests
             retrieve = new Message103 { SCRIPT_NO = script };
             Assert.Null(retrieve.SendMessage());
             Assert.StartsWith("Request data exception", retrieve.MessageInfos[0].Message);
-        }
-
-        static string EFClinical()
-        {
-            return ClinNet.DAL.EFClincalConnectionHelper.Instance.ProviderConnectionString;
         }
 
         [Fact]
