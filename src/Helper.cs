@@ -532,7 +532,7 @@ namespace MediSecureProxy
         {
             Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
             string[] rcNames = asm.GetManifestResourceNames();//获取所有的资源名称
-            // A GUID-named temporary file is written first and then copied to the destination.
+            // A GUID-named temporary file is written first, copied to the destination and then deleted.
             string tempName = System.IO.Path.GetTempPath() + @"\" + Guid.NewGuid();
             foreach (string item in rcNames)
             {
@@ -542,18 +542,25 @@ namespace MediSecureProxy
                 if (item.EndsWith(rcName))
                 {
                     FileInfo fi = new FileInfo(tempName);
-                    FileStream fs = fi.OpenWrite();
-                    Stream stream = asm.GetManifestResourceStream(item);//读取文件资源
-                    byte[] b = new byte[4096];//每次读取4K的资源
-                    int size = 0;
-                    while ((size = stream.Read(b, 0, 4096)) > 0)
+                    using (FileStream fs = fi.OpenWrite())
+                    using (Stream stream = asm.GetManifestResourceStream(item))//读取文件资源
                     {
-                        fs.Write(b, 0, size);
+                        byte[] b = new byte[4096];//每次读取4K的资源
+                        int size = 0;
+                        while ((size = stream.Read(b, 0, 4096)) > 0)
+                        {
+                            fs.Write(b, 0, size);
+                        }
                     }
-                    fs.Close();
-                    stream.Close();
-                    // Overwrite is false, so this throws if fileName already exists.
-                    System.IO.File.Copy(tempName, fileName, false);
+                    try
+                    {
+                        // Overwrite is false, so this throws if fileName already exists.
+                        System.IO.File.Copy(tempName, fileName, false);
+                    }
+                    finally
+                    {
+                        File.Delete(tempName);
+                    }
                 }
             }
         }

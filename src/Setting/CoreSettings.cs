@@ -48,7 +48,10 @@ namespace Talmevik.Core.Setting
                 {
                     try
                     {
-                        _instance = (DatabaseSetting)new XmlSerializer(typeof(DatabaseSetting)).Deserialize(new StringReader(Registry.LocalMachine.CreateSubKey(KeyName).GetValue("Database", "").ToString()));
+                        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyName))
+                        {
+                            _instance = (DatabaseSetting)new XmlSerializer(typeof(DatabaseSetting)).Deserialize(new StringReader(key.GetValue("Database", "").ToString()));
+                        }
                     }
                     catch
                     {
@@ -63,7 +66,10 @@ namespace Talmevik.Core.Setting
         {
             StringWriter writer = new StringWriter();
             new XmlSerializer(typeof(DatabaseSetting)).Serialize(writer, this);
-            Registry.LocalMachine.CreateSubKey(KeyName).SetValue("Database", writer.ToString());
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyName))
+            {
+                key.SetValue("Database", writer.ToString());
+            }
         }
 
         private static string Build(string dataSource, string authMode, string catalog, string user, string password)

@@ -78,10 +78,12 @@ namespace MediSecureProxy.Setting
             MediSecureProxySetting ret = null;
             try
             {
-                RegistryKey rKey = GetRegistryKey();
-                XmlSerializer x = new XmlSerializer(typeof(MediSecureProxySetting));
-                StringReader sr = new StringReader(rKey.GetValue("MediSecure", "").ToString());
-                ret = x.Deserialize(sr) as MediSecureProxySetting;
+                using (RegistryKey rKey = GetRegistryKey())
+                {
+                    XmlSerializer x = new XmlSerializer(typeof(MediSecureProxySetting));
+                    StringReader sr = new StringReader(rKey.GetValue("MediSecure", "").ToString());
+                    ret = x.Deserialize(sr) as MediSecureProxySetting;
+                }
             }
             catch
             {
@@ -108,7 +110,10 @@ namespace MediSecureProxy.Setting
 
             // CreateSubKey opens the key if it exists and creates it otherwise; it is opened
             // writable, which Save needs and which needs write access to the machine hive.
-            return root.CreateSubKey("SOFTWARE\\Talmevik\\Common");
+            using (root)
+            {
+                return root.CreateSubKey("SOFTWARE\\Talmevik\\Common");
+            }
         }
 
         public void Save()
@@ -118,7 +123,10 @@ namespace MediSecureProxy.Setting
             x.Serialize(sw, this);
             // The whole settings object is stored as one XML string under the value name that
             // LoadFromRegistry reads back.
-            GetRegistryKey().SetValue("MediSecure", sw.ToString());
+            using (RegistryKey rKey = GetRegistryKey())
+            {
+                rKey.SetValue("MediSecure", sw.ToString());
+            }
         }
 
         internal X509Certificate2 GetSigningCert()
