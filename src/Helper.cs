@@ -13,7 +13,6 @@ namespace MediSecureProxy
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Data.EntityClient;
     using System.Data.Objects;
     using System.IO;
     using System.Linq;
@@ -30,9 +29,9 @@ namespace MediSecureProxy
         private const int WM_FONTCHANGE = 0x001D;
 
         [DllImport("user32.dll")]
-        private static extern int SendMessage(nint hWnd, int Msg, int wParam, int lParam);
+        private static extern int SendMessage(IntPtr hWnd, int Msg, int wParam, int lParam);
 
-        private static nint HWND_BROADCAST = new IntPtr(0xffff);
+        private static IntPtr HWND_BROADCAST = new IntPtr(0xffff);
 
         public Helper()
         {
@@ -131,7 +130,7 @@ namespace MediSecureProxy
             // as missing.
             if (address == null || address.StreetAddress.IsNullOrEmptyWhitespace() || address.Postcode.IsNullOrEmptyWhitespace() || address.State.IsNullOrEmptyWhitespace() || address.Suburb.IsNullOrEmptyWhitespace())
             {
-                MessageBox.Show(string.Format("Can not send script to Medisecure. Please enter patient's address."), "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show("Can not send script to Medisecure. Please enter patient's address.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
 
@@ -569,8 +568,7 @@ namespace MediSecureProxy
         {
             string fontKEY = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts";
             string fontName = "IDAutomationHC39M.ttf";
-            string tempFile = Environment.GetFolderPath(Environment.SpecialFolder.Fonts) + @"\" + fontName;
-            string fontFullName = tempFile;
+            string fontFullName = Environment.GetFolderPath(Environment.SpecialFolder.Fonts) + @"\" + fontName;
 
             // A font file already present in the Fonts folder counts as installed. In that case
             // the registry is not checked and no font-change broadcast is sent.
@@ -677,8 +675,6 @@ namespace MediSecureProxy
             // Connection strings are assigned only after the connection checks succeed.
             if (bState)
             {
-                var val = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
-                EntityConnectionStringBuilder entityStr = new EntityConnectionStringBuilder();
                 // 加数据库链接
                 EFCoreConnectionHelper.Instance.ProviderConnectionString = DBSetting.ConnectionString(DatabaseSetting.eInitalCatalog.MediOneCore);
                 // SqlConnectionObject must be set after the core provider string, because it

@@ -50,7 +50,6 @@ namespace MediSecureProxy.Messages
         /// </summary>
         public Message101ResponsePayload SendMessage(string HPIO, string HPII, string userID, string HICLocationID)
         {
-            Helper helper = new Helper();
             _payload.Prescription = null;
             ResponseMessage responseMessage = Helper.SendMessage(1000, _payload, HPIO, HPII, userID, HICLocationID);
             if (responseMessage == null)

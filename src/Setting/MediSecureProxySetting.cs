@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using ClinNet.DAL;
 using System.Xml.Serialization;
 using System.Xml;
@@ -164,9 +163,7 @@ namespace MediSecureProxy.Setting
                 // string, so every name in references must appear as an Id in the element.
                 r.Uri = "#" + reference;
                 r.DigestMethod = SignedXml.XmlDsigSHA1Url;
-               
-                XmlDsigExcC14NTransform env = new XmlDsigExcC14NTransform();
-                r.AddTransform(env);
+                r.AddTransform(new XmlDsigExcC14NTransform());
                 signer.AddReference(r);
             }
 
@@ -177,9 +174,7 @@ namespace MediSecureProxy.Setting
 
             signer.KeyInfo.AddClause(new KeyInfoX509Data(signingCertificate));
 
-            XmlElement e= signer.GetXml();
-
-            return e;
+            return signer.GetXml();
         }
 
         public string Signature()
@@ -221,10 +216,8 @@ namespace MediSecureProxy.Setting
                 rootElement.AppendChild(doc.ImportNode(this.Sign(rootElement, signingCertificate, references), true));
                 
             }
-            
-            StreamReader stream = new StreamReader(new MemoryStream(Encoding.Default.GetBytes(rootElement.OuterXml)));
-            
-            return stream.ReadToEnd();
+
+            return rootElement.OuterXml;
         }
     }
 }
