@@ -317,7 +317,6 @@ namespace MediSecureProxy
         public PrescriberOrganisation GetPrescriberOrganisation()
         {
             Doctor tmpCurrentDoctor = GlobalInfo.CurrentDoctor;
-            Provider tmpCurrentProvider = GlobalInfo.CurrentProvider;
             RecallGlobalSetting tmpRecallset = RecallGlobalSetting.Instance;
             ClinNetGlobalSetting tmpClinetset = ClinNetGlobalSetting.Instance;
             PrescriberOrganisation organisation = new PrescriberOrganisation();
